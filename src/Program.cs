@@ -46,8 +46,8 @@ namespace WxdExeDownloadApp
     {
         static void Main(string[] args)
         {
-            string WxdbrowserUrl = "http://files.example/download/wxd/wxdbrowser_client.zip";
-            string remoteBaseApi = "https://platform.example/mall";
+            string WxdbrowserUrl = Environment.GetEnvironmentVariable("WXD_DOWNLOAD_URL") ?? "http://files.example/download/wxd/wxdbrowser_client.zip";
+            string remoteBaseApi = Environment.GetEnvironmentVariable("WXD_REMOTE_API") ?? "https://platform.example/mall";
 
             string inipath = "wxdbrowser.ini";//ini文件路径
             string exePath = "wxdbrowser.exe";//可执行文件路径
