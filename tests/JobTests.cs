@@ -39,16 +39,22 @@ namespace WxdExeDownloadApp.Tests
             hostInfo.StandardOutputEncoding = Encoding.UTF8;
             using (Process host = Process.Start(hostInfo))
             {
-                Assert.StartsWith("listening", host.StandardOutput.ReadLine());
-                ProcessStartInfo appInfo = Mono("src/bin/Debug/net48/WxdExeDownloadApp.exe", args);
-                appInfo.WorkingDirectory = folder;
-                appInfo.EnvironmentVariables["WXD_DOWNLOAD_URL"] = "http://127.0.0.1:" + port + "/download/wxd/" + zipName;
-                appInfo.EnvironmentVariables["WXD_REMOTE_API"] = "http://127.0.0.1:" + port + "/mall";
-                using (Process app = Process.Start(appInfo))
+                try
                 {
-                    Assert.True(app.WaitForExit(60000), "WxdExeDownloadApp did not end");
+                    Assert.StartsWith("listening", host.StandardOutput.ReadLine());
+                    ProcessStartInfo appInfo = Mono("src/bin/Debug/net48/WxdExeDownloadApp.exe", args);
+                    appInfo.WorkingDirectory = folder;
+                    appInfo.EnvironmentVariables["WXD_DOWNLOAD_URL"] = "http://127.0.0.1:" + port + "/download/wxd/" + zipName;
+                    appInfo.EnvironmentVariables["WXD_REMOTE_API"] = "http://127.0.0.1:" + port + "/mall";
+                    using (Process app = Process.Start(appInfo))
+                    {
+                        Assert.True(app.WaitForExit(60000), "WxdExeDownloadApp did not end");
+                    }
                 }
-                host.Kill();
+                finally
+                {
+                    host.Kill();
+                }
                 string rest = host.StandardOutput.ReadToEnd();
                 return (folder, rest.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries).Select(l => l.TrimEnd('\r')).ToList());
             }
