@@ -64,7 +64,7 @@ namespace WxdExeDownloadApp
             try
             {
                 LogerHelper.WriteLog("开始进入下载程序！");
-                LogerHelper.WriteLog(string.Format("下载地址为:{0},api接口为：{1},,传入参数：agrs:{2}", WxdbrowserUrl, remoteBaseApi, args));
+                LogerHelper.WriteLog(string.Format("下载地址为:{0},api接口为：{1},,传入参数：agrs:{2}", WxdbrowserUrl, remoteBaseApi, string.Join(" ", args)));
                 //从参数表中获取渠道名称
 
 
@@ -230,7 +230,7 @@ namespace WxdExeDownloadApp
                     {
                         using (FileStream fsini = new FileStream(wxdbrowserUrl, FileMode.Create, FileAccess.ReadWrite))
                         {
-                            using (StreamWriter swini = new StreamWriter(fsini))
+                            using (StreamWriter swini = new StreamWriter(fsini, Encoding.Default))
                             {
                                 swini.WriteLine(ini_text);
                                 swini.Close();
@@ -331,6 +331,10 @@ namespace WxdExeDownloadApp
 
                 if (fileName != String.Empty && entry.CompressedSize != 0)
                 {
+                    if (!Path.GetFullPath(unzippath + entry.Name).StartsWith(Path.GetFullPath(unzippath), StringComparison.Ordinal))
+                    {
+                        throw new InvalidDataException("压缩包中的文件路径超出了解压目录：" + entry.Name);
+                    }
                     directory = Path.GetDirectoryName(unzippath + entry.Name);
                     Directory.CreateDirectory(directory);
                     dirs.Add(unzippath + entry.Name);
