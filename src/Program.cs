@@ -53,7 +53,7 @@ namespace WxdExeDownloadApp
             string exePath = "wxdbrowser.exe";//可执行文件路径
             //下载目录: fileDir + filename
             string saveFilePath = Directory.GetCurrentDirectory() + "\\" + Path.GetFileName(WxdbrowserUrl);
-            string wxdbrowserUrl = Directory.GetCurrentDirectory() + "\\" + inipath; //wxdbrowser浏览器的ini文件
+            string wxdbrowserIniPath = Directory.GetCurrentDirectory() + "\\" + inipath; //wxdbrowser浏览器的ini文件
             string batchNumber = Guid.NewGuid().ToString("N");//批次编号
             string channelsName = "";//从api.php传过来的渠道名称，例如ls=“零售店铺分发”，wxd=""，trade="交易市场分发"
             string lockNumber = "";//参数
@@ -87,11 +87,11 @@ namespace WxdExeDownloadApp
 
                 RemoteNotes(remoteBaseApi, batchNumber, channelsName, lockNumber);//first 监控程序启动
 
-                LogerHelper.WriteLog(string.Format("2.检查wxdbrowser.ini,是否存在,地址是:{0}，是否存在{1}", wxdbrowserUrl, File.Exists(wxdbrowserUrl)));
-                if (File.Exists(wxdbrowserUrl))
+                LogerHelper.WriteLog(string.Format("2.检查wxdbrowser.ini,是否存在,地址是:{0}，是否存在{1}", wxdbrowserIniPath, File.Exists(wxdbrowserIniPath)));
+                if (File.Exists(wxdbrowserIniPath))
                 {
                     status = -1;
-                    var res = IsWxdbrowser(wxdbrowserUrl, channelsName);
+                    var res = IsWxdbrowser(wxdbrowserIniPath, channelsName);
                     if (res.Item1 != 0)//中途异常退出
                     {
                         status = res.Item1;
@@ -129,7 +129,7 @@ namespace WxdExeDownloadApp
                 }
 
                 LogerHelper.WriteLog("5.开始进行ini文件的首次写入！");
-                using (FileStream fsini = new FileStream(wxdbrowserUrl, FileMode.OpenOrCreate, FileAccess.ReadWrite))
+                using (FileStream fsini = new FileStream(wxdbrowserIniPath, FileMode.OpenOrCreate, FileAccess.ReadWrite))
                 {
                     using (StreamWriter swini = new StreamWriter(fsini))
                     {
@@ -182,21 +182,21 @@ namespace WxdExeDownloadApp
         /// <summary>
         /// 是否是合法的wxdbrowser.ini，不是则修复，表示拱应用商店分发程序的获取
         /// </summary>
-        /// <param name="wxdbrowserUrl"></param>
-        public static Tuple<int, StringBuilder> IsWxdbrowser(string wxdbrowserUrl, string channelsName)
+        /// <param name="wxdbrowserIniPath"></param>
+        public static Tuple<int, StringBuilder> IsWxdbrowser(string wxdbrowserIniPath, string channelsName)
         {
-            LogerHelper.WriteLog("判断是否需要修改ini文件，方法：IsWxdbrowser，channelsName:" + channelsName + ",wxdbrowserUrl:" + wxdbrowserUrl);
+            LogerHelper.WriteLog("判断是否需要修改ini文件，方法：IsWxdbrowser，channelsName:" + channelsName + ",wxdbrowserUrl:" + wxdbrowserIniPath);
             StringBuilder remark = new StringBuilder();
 
             bool bopenSaveInfo = false;
             string ini_text = "";
             try
             {
-                if (File.Exists(wxdbrowserUrl))
+                if (File.Exists(wxdbrowserIniPath))
                 {
                     remark.Clear().Append("地址：wxdbrowserUrl文件ini存在！");
                     LogerHelper.WriteLog("ini文件存在！");
-                    using (FileStream fsini = new FileStream(wxdbrowserUrl, FileMode.Open, FileAccess.ReadWrite))
+                    using (FileStream fsini = new FileStream(wxdbrowserIniPath, FileMode.Open, FileAccess.ReadWrite))
                     {
                         using (StreamReader sr = new StreamReader(fsini, Encoding.Default))
                         {
@@ -228,7 +228,7 @@ namespace WxdExeDownloadApp
                     //文件内容进行了变更
                     if (bopenSaveInfo)
                     {
-                        using (FileStream fsini = new FileStream(wxdbrowserUrl, FileMode.Create, FileAccess.ReadWrite))
+                        using (FileStream fsini = new FileStream(wxdbrowserIniPath, FileMode.Create, FileAccess.ReadWrite))
                         {
                             using (StreamWriter swini = new StreamWriter(fsini, Encoding.Default))
                             {
@@ -251,7 +251,7 @@ namespace WxdExeDownloadApp
                 return Tuple.Create(-1, remark);
             }
          
-            //表示地址：wxdbrowserUrl文件不存在
+            //表示地址：wxdbrowserIniPath文件不存在
             remark.Clear().Append("地址：wxdbrowserUrl文件不存在，但是有下载记录！");
             return Tuple.Create(0, remark);
         }
