@@ -200,18 +200,16 @@ namespace WxdExeDownloadApp
                     {
                         using (StreamReader sr = new StreamReader(fsini, Encoding.Default))
                         {
-                            string strstr = "老板助手分发";
-                            string text = sr.ReadToEnd();
-                            ini_text = text;
+                            string textToRemove = "老板助手分发";
+                            ini_text = sr.ReadToEnd();
 
                             LogerHelper.WriteLog("ini文件内容变更前内容为：" + ini_text);
                             if (!ini_text.Contains("WxdExe") && !ini_text.Contains("FromWay"))
                             {
-                                text = text.Replace(strstr, "");  //首先替换掉文件中的特定字符
+                                ini_text = ini_text.Replace(textToRemove, "");  //首先替换掉文件中的特定字符
                                 string newChannelText = "\r\n[WxdExe]\r\nFromWay=" + channelsName + "\r\n";
-                                text += newChannelText;//增加字符的写入
+                                ini_text += newChannelText;//增加字符的写入
 
-                                ini_text = text;//将变期末的文件内容获取起来
                                 sr.Close();
                                 bopenSaveInfo = true;//标示就是重新修正
                             }
