@@ -309,7 +309,7 @@ namespace WxdExeDownloadApp
         /// </summary>
         public List<string> UnZip(string zipfilepath, string unzippath)
         {
-            List<string> dirs = new List<string>();
+            List<string> unzippedFiles = new List<string>();
 
             if (!unzippath.EndsWith("\\") && !unzippath.EndsWith(":\\"))
             {
@@ -335,8 +335,8 @@ namespace WxdExeDownloadApp
                     }
                     directory = Path.GetDirectoryName(unzippath + entry.Name);
                     Directory.CreateDirectory(directory);
-                    dirs.Add(unzippath + entry.Name);
-                    FileStream streamWriter = File.Create(unzippath + entry.Name);
+                    unzippedFiles.Add(unzippath + entry.Name);
+                    FileStream fileStream = File.Create(unzippath + entry.Name);
                     int size = 2048;
                     byte[] data = new byte[2048];
                     while (true)
@@ -344,19 +344,19 @@ namespace WxdExeDownloadApp
                         size = s.Read(data, 0, data.Length);
                         if (size > 0)
                         {
-                            streamWriter.Write(data, 0, size);
+                            fileStream.Write(data, 0, size);
                         }
                         else
                         {
                             break;
                         }
                     }
-                    streamWriter.Close();
+                    fileStream.Close();
                 }
             }
             s.Close();
             GC.Collect();
-            return dirs;
+            return unzippedFiles;
         }
     }
 
