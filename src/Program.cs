@@ -275,8 +275,8 @@ namespace WxdExeDownloadApp
             }
             else
             {
-                HttpResponseMessage result2 = client.PostAsync(url, new StringContent("")).Result;
-                LogerHelper.WriteLog(string.Format("远程服务接口返回结果RemoteNotes,result2信息:{0}", result2));
+                HttpResponseMessage result = client.PostAsync(url, new StringContent("")).Result;
+                LogerHelper.WriteLog(string.Format("远程服务接口返回结果RemoteNotes,result2信息:{0}", result));
             }
 
 
