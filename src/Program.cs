@@ -26,11 +26,11 @@ namespace WxdExeDownloadApp
                 {
                     Fs = new FileStream(logpath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
                     Fs.Position = Fs.Length;
-                };
+                }
                 if (Fs != null && Sw == null)
                 {
                     Sw = new StreamWriter(Fs);
-                };
+                }
                 Sw.WriteLine("-------------------------------------------------------");
                 Sw.WriteLine("[" + DateTime.Now.ToString() + "] : " + text);
                 Sw.WriteLine("-------------------------------------------------------");
